@@ -1,0 +1,11 @@
+using System;
+
+namespace CalvaRia.Exceptions
+{
+    public class PlatformNotAvailableException : Exception
+    {
+        public PlatformNotAvailableException()
+        {
+        }
+    }
+}

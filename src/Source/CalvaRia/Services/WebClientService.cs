@@ -1,0 +1,23 @@
+using System;
+using System.Net;
+
+namespace CalvaRia.Services
+{
+    class WebClientService : WebClient
+    {
+        public static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(5);
+        private readonly TimeSpan _timeout;
+
+        internal WebClientService(TimeSpan? timeout = null)
+        {
+            _timeout = timeout ?? DefaultTimeout;
+        }
+
+        protected override WebRequest GetWebRequest(Uri uri)
+        {
+            var lWebRequest = base.GetWebRequest(uri);
+            lWebRequest.Timeout = (int)_timeout.TotalMilliseconds;
+            return lWebRequest;
+        }
+    }
+}
