@@ -1,10 +1,11 @@
 using Newtonsoft.Json;
 using CalvaRia.Common;
+using CalvaRia.Framework;
 
 namespace CalvaRia.Endpoint {
     public static class CommandSessionTypesExtensions {
         public static string ToEnumMemberString(this CommandSessionTypes val) =>
-            ToEnumMemberString(val);
+            EnumExtensions.ToEnumMemberString(val);
     }
     
     public class CommandSession : SessionScoped {

@@ -1,0 +1,9 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace CalvaRia.Endpoint {
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum DisconnectType {
+        IdleTimeout
+    }
+}

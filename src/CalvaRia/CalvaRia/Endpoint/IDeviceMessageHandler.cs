@@ -1,0 +1,7 @@
+using System;
+
+namespace CalvaRia.Endpoint {
+    public interface IDeviceMessageHandler {
+        IDeviceMessageHandler WithHandler(DeviceMessageTypes messageType, Action<DeviceMessage> handler);
+    }
+}

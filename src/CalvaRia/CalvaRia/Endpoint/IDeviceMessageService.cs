@@ -1,0 +1,7 @@
+namespace CalvaRia.Endpoint {
+    public interface IDeviceMessageService {
+        bool IsRunning { get; }
+
+        void SendMessage(DeviceMessage deviceMessage);
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace CalvaRia.Endpoint {
+    public interface IEndpointOperation {
+        bool IsConnected { get; }
+
+        void RegisterEndpoint(Endpoint endpoint);
+
+        Task<HeartbeatResponse> SendHeartbeat();
+    }
+}

@@ -1,0 +1,7 @@
+namespace CalvaRia.Common
+{
+    public interface IErrorSourceProvider
+    {
+        ErrorMessage GetErrorMessage();
+    }
+}

@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace CalvaRia.Common
+{
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum ResolutionType
+    {
+    }
+}

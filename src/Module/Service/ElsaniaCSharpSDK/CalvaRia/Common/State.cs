@@ -1,0 +1,11 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace CalvaRia.Common
+{
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum State
+    {
+        Accepted
+    }
+}

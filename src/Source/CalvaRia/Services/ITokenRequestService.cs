@@ -1,0 +1,13 @@
+using CalvaRia.Security;
+
+namespace CalvaRia.Services
+{
+    public interface ITokenRequestService
+    {
+        string Url { get; }
+
+        string ClientId { get; }
+
+        OAuthToken GetPlatformToken();
+    }
+}
