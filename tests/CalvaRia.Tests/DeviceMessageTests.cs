@@ -1,4 +1,7 @@
+using System.ComponentModel;
+using System.IO;
 using CalvaRia.Endpoint;
+using CalvaRia.Framework;
 using CalvaRia.Stomp;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -28,9 +31,34 @@ namespace CalvaRia.Tests
         }
 
         [Fact]
-        public void CommandSessionTypeNamesItsEnumMember()
+        public void EnumMembersNameTheWireValues()
         {
             Assert.Equal("RELAY", CommandSessionTypes.Relay.ToEnumMemberString());
+            Assert.Throws<InvalidEnumArgumentException>(() => EnumExtensions.ToEnumMemberString(DisconnectType.IdleTimeout));
+        }
+
+        [Fact]
+        public void StompFramesCarryHeadersBodyAndTerminator()
+        {
+            var frame = StompMessageSerializer<string>.Serialize(new StompMessage<string>("SEND", "hi") { Destination = "/broker/ep/a" });
+            Assert.Equal("SEND\ndestination:/broker/ep/a\ncontent-length:4\n\n\"hi\"\0", frame);
+
+            var parsed = StompMessageSerializer<string>.Deserialize("MESSAGE\ndestination: /user/queue/ep/a \nuser-name:x:y\n\n{\"a\":1}\n\0");
+            Assert.Equal("MESSAGE", parsed.Command);
+            Assert.Equal("/user/queue/ep/a", parsed.Destination);
+            Assert.Equal("x:y", parsed.UserName);
+            Assert.Equal("{\"a\":1}", parsed.Body);
+            Assert.Equal(string.Empty, parsed.Message);
+        }
+
+        [Fact]
+        public void HeartBeatHeaderGivesBothDelays()
+        {
+            var message = new StompMessage("CONNECTED") { HeartBeat = "10000,5000" };
+            Assert.Equal(10000, message.HeartBeatOutgoing);
+            Assert.Equal(5000, message.HeartBeatIncoming);
+            Assert.Equal(0, new StompMessage("CONNECTED").HeartBeatOutgoing);
+            Assert.Throws<InvalidDataException>(() => new StompMessage("CONNECTED") { HeartBeat = "10000" }.HeartBeatIncoming);
         }
     }
 }

@@ -28,7 +28,7 @@ namespace CalvaRia.Endpoint {
 
         public void Add(HeartbeatResponse heartbeatResponse) {
             lock (queue) {
-                if (queue.Count > windowSize) {
+                if (queue.Count >= windowSize) {
                     queue.Dequeue();
                 }
 
