@@ -56,8 +56,8 @@ namespace CalvaRia.Services
 
         public void Dispose()
         {
-            _disposing = true;
             if (_connected) DisconnectSession();
+            _disposing = true;
             WebSocket.DisconnectionHappened -= OnDisconnect;
             WebSocket.ReconnectionHappened -= OnReconnect;
             _subscriptions.Clear();
@@ -190,8 +190,8 @@ namespace CalvaRia.Services
 
         internal T SetMessageDefaults<T>(T message) where T : IStompMessageMeta
         {
-            if (message.ContentType == null) message.ContentType = "application/json;charset=UTF-8";
-            if (WebSocket.ClientId != null) message.Id = $"sub-{WebSocket.ClientId}";
+            if (string.IsNullOrEmpty(message.ContentType)) message.ContentType = "application/json;charset=UTF-8";
+            if (WebSocket.ClientId != null && string.IsNullOrEmpty(message.Id)) message.Id = $"sub-{WebSocket.ClientId}";
             message.AcceptVersion = "1.1";
             return message;
         }

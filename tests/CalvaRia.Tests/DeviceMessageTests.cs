@@ -1,8 +1,10 @@
 using System.ComponentModel;
 using System.IO;
+using CalvaRia.Common;
 using CalvaRia.Endpoint;
 using CalvaRia.Framework;
 using CalvaRia.Stomp;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -31,6 +33,16 @@ namespace CalvaRia.Tests
         }
 
         [Fact]
+        public void PayloadTakesWholeNumbersSentAsFloats()
+        {
+            var payload = JsonConvert.DeserializeObject<Payload>(
+                "{\"sessionHeaderId\":1.0,\"maxSupportedProtocolVersion\":2.0,\"bleUuid\":\"a\",\"bleBackgroundUuid\":\"b\"}");
+            Assert.Equal(1, payload.SessionHeaderId);
+            Assert.Equal(2, payload.MaxSupportedProtocolVersion);
+            Assert.Equal((ushort) 3, JsonConvert.DeserializeObject<ushort>("3.0", new FloatConverter<ushort>()));
+        }
+
+        [Fact]
         public void EnumMembersNameTheWireValues()
         {
             Assert.Equal("RELAY", CommandSessionTypes.Relay.ToEnumMemberString());
@@ -42,6 +54,7 @@ namespace CalvaRia.Tests
         {
             var frame = StompMessageSerializer<string>.Serialize(new StompMessage<string>("SEND", "hi") { Destination = "/broker/ep/a" });
             Assert.Equal("SEND\ndestination:/broker/ep/a\ncontent-length:4\n\n\"hi\"\0", frame);
+            Assert.Contains("content-length:4\n", StompMessageSerializer<string>.Serialize(new StompMessage<string>("SEND", "é")));
 
             var parsed = StompMessageSerializer<string>.Deserialize("MESSAGE\ndestination: /user/queue/ep/a \nuser-name:x:y\n\n{\"a\":1}\n\0");
             Assert.Equal("MESSAGE", parsed.Command);

@@ -21,6 +21,8 @@ namespace CalvaRia.Tests
         public const string ClientId = "desktop-agent-1";
         public const string Secret = "agent-secret-1";
         public const string Scope = "desktop-agent";
+        public const string ReservedClientId = "reserved-agent";
+        public const string ReservedSecret = "s&cret+=1 2%";
 
         public IdentityServerFixture()
         {
@@ -66,6 +68,7 @@ namespace CalvaRia.Tests
         private WebApplication Start() => IdentityServer.Start(new[]
         {
             "--urls", $"http://localhost{Host.Port}",
+            $"--IdentityServer:Clients:{ReservedClientId}={ReservedSecret}",
             "--IdentityServer:TokenLifetimeSeconds=10",
             "--IdentityServer:PhoneAnswerMilliseconds=200",
             "--IdentityServer:SessionIdleMilliseconds=1000"

@@ -66,6 +66,18 @@ namespace CalvaRia.Tests
             Assert.Throws<InvalidOperationException>(() => client.SendMessage(EndpointDestination, "body"));
         }
 
+        [Fact]
+        public void FramesGetTheDefaultContentTypeAndEachSubscriptionItsOwnId()
+        {
+            using var client = new StompWebSocketClient(new WebSocketClient(fixture.Host.GetWebsocketUrl(), TokenSession()));
+            var first = client.SetMessageDefaults(new Collector().SubscribeMessage());
+            var second = client.SetMessageDefaults(new Collector("/user/queue/ep/other").SubscribeMessage());
+
+            Assert.Equal("application/json;charset=UTF-8", first.ContentType);
+            Assert.NotEqual(first.Id, second.Id);
+            Assert.Equal(first.Id, client.SetMessageDefaults(new Collector().UnsubscribeMessage()).Id);
+        }
+
         private StompWebSocketClient Connect(out Collector subscriber)
         {
             var client = new StompWebSocketClient(new WebSocketClient(fixture.Host.GetWebsocketUrl(), TokenSession()));
@@ -81,9 +93,14 @@ namespace CalvaRia.Tests
 
         private sealed class Collector : StompSubscriber<DeviceMessage>
         {
+            public Collector(string topic = null)
+            {
+                SubscriptionTopic = topic ?? EndpointQueue;
+            }
+
             public TaskCompletionSource<DeviceMessage> Received { get; } = new TaskCompletionSource<DeviceMessage>();
 
-            public override string SubscriptionTopic => EndpointQueue;
+            public override string SubscriptionTopic { get; }
 
             public override void Process(DeviceMessage message) => Received.TrySetResult(message);
         }

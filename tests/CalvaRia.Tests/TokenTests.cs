@@ -1,4 +1,6 @@
 using System;
+using System.Threading;
+using System.Threading.Tasks;
 using CalvaRia.Exceptions;
 using CalvaRia.Framework;
 using CalvaRia.Security;
@@ -49,12 +51,60 @@ namespace CalvaRia.Tests
         }
 
         [Fact]
+        public void SecretAndScopeWithFormCharactersReachTheServiceIntact()
+        {
+            var credential = new SimpleClientCredentials(ReservedClientId, ReservedSecret);
+
+            Assert.Equal("a&b+c d", new AccessTokenManager(Settings.Default).TryGetToken(url, credential, "a&b+c d")?.Scope);
+            Assert.Equal("a&b+c d", new TokenRequestService(url, credential, "a&b+c d").GetPlatformToken().Scope);
+        }
+
+        [Fact]
+        public void DisposingASessionDuringItsTimedRefreshLeavesNoTokenBehind()
+        {
+            var manager = new BlockingManager(ShortDelays);
+            var session = manager.GetTokenSession(url, Credential, "disposed");
+            Assert.True(manager.Entered.Wait(TimeSpan.FromSeconds(5)));
+
+            var disposing = Task.Run(session.Dispose);
+            Thread.Sleep(200);
+            manager.Release.Set();
+            Assert.True(manager.Left.Wait(TimeSpan.FromSeconds(5)));
+            disposing.Wait();
+
+            Assert.Null(ExpiringCache.Instance.Get<AccessToken>(AccessTokenManager.CreateKey(ClientId, "disposed")));
+        }
+
+        [Fact]
         public void TokenSessionFetchesATokenOnItsTimer()
         {
             using var session = new AccessTokenManager(ShortDelays).GetTokenSession(url, Credential, "timer");
 
             Assert.True(Eventually(() =>
                 ExpiringCache.Instance.Get<AccessToken>(AccessTokenManager.CreateKey(ClientId, "timer")) != null));
+        }
+
+        /// <summary>Holds the session's timed refresh until the test releases it</summary>
+        private sealed class BlockingManager : AccessTokenManager
+        {
+            public BlockingManager(Settings settings) : base(settings)
+            {
+            }
+
+            public ManualResetEventSlim Entered { get; } = new ManualResetEventSlim();
+
+            public ManualResetEventSlim Release { get; } = new ManualResetEventSlim();
+
+            public ManualResetEventSlim Left { get; } = new ManualResetEventSlim();
+
+            public override AccessToken TryGetToken(string url, IClientCredential credential, string scope)
+            {
+                Entered.Set();
+                Release.Wait();
+                var token = base.TryGetToken(url, credential, scope);
+                Left.Set();
+                return token;
+            }
         }
     }
 

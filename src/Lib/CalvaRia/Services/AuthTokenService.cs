@@ -106,7 +106,7 @@ namespace CalvaRia.Services
                 var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 
                 var cachedToken = new CachedOAuthToken(oAuthToken.AccessToken, now + bufferExpiresIn);
-                ExpiringCache.Instance.Set(TokenCacheKey, cachedToken, TimeSpan.FromSeconds(oAuthToken.ExpiresIn + bufferExpiresIn));
+                ExpiringCache.Instance.Set(TokenCacheKey, cachedToken, TimeSpan.FromSeconds(oAuthToken.ExpiresIn));
                 log.Info("Platform Token successfully obtained!");
                 return cachedToken;
             }
@@ -131,7 +131,7 @@ namespace CalvaRia.Services
             if (expiresIn <= 2)
                 return 1;
 
-            return (int)(expiresIn * expireEarlyPercent);
+            return (int)(expiresIn * (1 - expireEarlyPercent));
         }
 
         public static readonly string TokenCacheKey = "auth-token";

@@ -155,7 +155,7 @@ namespace CalvaRia.Services
                     if (!IsRunning)
                     {
                         reconnectCancellationToken = new CancellationTokenSource();
-                        Task.Delay(ErrorReconnectTimeout, reconnectCancellationToken.Token).Wait();
+                        Task.Delay(ErrorReconnectTimeout, reconnectCancellationToken.Token).GetAwaiter().GetResult();
                     }
                 }
                 catch (OperationCanceledException e)
@@ -270,7 +270,7 @@ namespace CalvaRia.Services
             var delayInSeconds = 2 - (now - _disconnectTimestamp);
             if (delayInSeconds > 0)
             {
-                delayInSeconds = Math.Max(delayInSeconds, 2);
+                delayInSeconds = Math.Min(delayInSeconds, 2);
                 Log.Debug($"Delaying opeation until disconnect finishes processing: {delayInSeconds}s");
                 Thread.Sleep(TimeSpan.FromSeconds(delayInSeconds));
             }

@@ -43,7 +43,7 @@ namespace CalvaRia.Services
 
             client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
             client.Headers[HttpRequestHeader.UserAgent] = "elsania.Net SDK";
-            var requestBody = new StringBuilder("grant_type=client_credentials").Append("&client_id=" + ClientId).Append("&client_secret=" + ClientSecret).Append("&scope=" + Scope).ToString();
+            var requestBody = new StringBuilder("grant_type=client_credentials").Append("&client_id=" + WebUtility.UrlEncode(ClientId)).Append("&client_secret=" + WebUtility.UrlEncode(ClientSecret)).Append("&scope=" + WebUtility.UrlEncode(Scope)).ToString();
             log.Info("Perforing web request for platform token at url: " + Url);
             return JsonConvert.DeserializeObject<OAuthToken>(client.UploadString(Url, requestBody));
         }

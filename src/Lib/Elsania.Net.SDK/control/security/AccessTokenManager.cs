@@ -128,12 +128,15 @@ namespace CalvaRia.Security
         public virtual ITokenSession GetTokenSession(string url, IClientCredential credential, string scope)
         {
             string key = CreateKey(credential.ClientId, scope);
-            if (!tokenSessions.ContainsKey(key))
+            lock (tokenSessions)
             {
-                tokenSessions[key] = new AccessTokenSession(this, url, credential, scope);
-            }
+                if (!tokenSessions.ContainsKey(key))
+                {
+                    tokenSessions[key] = new AccessTokenSession(this, url, credential, scope);
+                }
 
-            return tokenSessions[key];
+                return tokenSessions[key];
+            }
         }
 
         protected internal static string CreateKey(string clientId, string scope)

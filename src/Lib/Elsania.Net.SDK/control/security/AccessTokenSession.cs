@@ -12,6 +12,7 @@ namespace CalvaRia.Security
         private readonly string _scope;
         private readonly string _url;
         private readonly Timer _tokenRefreshTimer;
+        private bool _disposed;
 
         public AccessTokenSession(ITokenManager tokenManager, string url, IClientCredential credential, string scope)
         {
@@ -27,8 +28,12 @@ namespace CalvaRia.Security
 
         public void Dispose()
         {
-            Release();
-            _tokenRefreshTimer.Dispose();
+            lock (this)
+            {
+                _disposed = true;
+                Release();
+                _tokenRefreshTimer.Dispose();
+            }
         }
 
         public AccessToken TryGetToken()
@@ -49,15 +54,19 @@ namespace CalvaRia.Security
 
         private void RefreshToken(object reason)
         {
-            AccessToken accessToken = null;
-            try
+            lock (this)
             {
-                Log.Info($"Refreshing OAuth token with reason: {reason}");
-                accessToken = TryGetToken();
-            }
-            finally
-            {
-                _tokenRefreshTimer.Change(CalculateDueTime(accessToken?.ExpiresIn), -1);
+                if (_disposed) return;
+                AccessToken accessToken = null;
+                try
+                {
+                    Log.Info($"Refreshing OAuth token with reason: {reason}");
+                    accessToken = TryGetToken();
+                }
+                finally
+                {
+                    _tokenRefreshTimer.Change(CalculateDueTime(accessToken?.ExpiresIn), -1);
+                }
             }
         }
 

@@ -59,7 +59,7 @@ namespace CalvaRia.Security
 
         protected internal static string CreateTokenRequest(IClientCredential credential, string scope)
         {
-            return $"grant_type=client_credentials&client_id={credential.ClientId}&client_secret={credential.ClientSecret}&scope={scope}";
+            return $"grant_type=client_credentials&client_id={WebUtility.UrlEncode(credential.ClientId)}&client_secret={WebUtility.UrlEncode(credential.ClientSecret)}&scope={WebUtility.UrlEncode(scope)}";
         }
     }
 }

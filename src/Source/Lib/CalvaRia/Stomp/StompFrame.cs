@@ -28,7 +28,7 @@ namespace CalvaRia.Stomp
         public const string CONNECTED = "CONNECTED";
         public const string MESSAGE = "MESSAGE";
         public const string ERROR = "ERROR";
-        public const string RECEIPT = "RECEIPT ";
+        public const string RECEIPT = "RECEIPT";
 
     }
 }

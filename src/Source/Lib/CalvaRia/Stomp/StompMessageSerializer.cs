@@ -32,7 +32,7 @@ namespace CalvaRia.Stomp
                 jsonBody = JsonConvert.SerializeObject(message.Body, new JsonSerializerSettings 
                 { NullValueHandling = NullValueHandling.Ignore });
 
-            var contHeader = new Dictionary<string, string> { { "content-length", jsonBody?.Length.ToString() ?? "0" } };
+            var contHeader = new Dictionary<string, string> { { "content-length", jsonBody == null ? "0" : System.Text.Encoding.UTF8.GetByteCount(jsonBody).ToString() } };
             var allHeaders = message.Headers?.Union(contHeader) ?? contHeader;
             foreach (var header in allHeaders)
                 stompFrame.Append(header.Key + ":" + header.Value + "\n");

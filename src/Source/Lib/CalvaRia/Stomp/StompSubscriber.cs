@@ -9,12 +9,12 @@ namespace CalvaRia.Stomp
 
         public StompMessage SubscribeMessage()
         {
-            return new StompMessage(StompFrame.SUBSCRIBE) { Destination = SubscriptionTopic };
+            return new StompMessage(StompFrame.SUBSCRIBE) { Destination = SubscriptionTopic, Id = SubscriptionTopic };
         }
 
         public StompMessage UnsubscribeMessage()
         {
-            return new StompMessage(StompFrame.UNSUBSCRIBE) { Destination = SubscriptionTopic };
+            return new StompMessage(StompFrame.UNSUBSCRIBE) { Destination = SubscriptionTopic, Id = SubscriptionTopic };
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace CalvaRia.Common
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            return reader?.Value;
+            return reader?.Value == null ? null : Convert.ChangeType(reader.Value, typeof(T));
         }
 
         public override bool CanConvert(Type objectType)
