@@ -72,8 +72,7 @@ namespace CalvaRia.Services
 
         public void SendMessage<T>(string destination, T message)
         {
-            StompMessage<T> t = new StompMessage<T>("SEND", message) {Destination = destination};
-            SendMessage(t);
+            SendMessage(new StompMessage<T>(StompFrame.SEND, message) {Destination = destination});
         }
 
         public void SendMessage<T>(StompMessage<T> message)
@@ -126,8 +125,8 @@ namespace CalvaRia.Services
         private void ConnectSession()
         {
             Log.Info("Sending Stomp CONNECT message");
-            StompMessage t = new StompMessage("CONNECT") {HeartBeat = "0,0"};
-            SendMessage(StompMessageSerializer<string>.Serialize(SetMessageDefaults(t)), false);
+            StompMessage connectMessage = new StompMessage(StompFrame.CONNECT) {HeartBeat = "0,0"};
+            SendMessage(StompMessageSerializer<string>.Serialize(SetMessageDefaults(connectMessage)), false);
             _connected = true;
         }
 
@@ -137,7 +136,7 @@ namespace CalvaRia.Services
 
             try
             {
-                SendInstant(new StompMessage("DISCONNECT"));
+                SendInstant(new StompMessage(StompFrame.DISCONNECT));
             }
             catch (Exception e)
             {
@@ -172,12 +171,12 @@ namespace CalvaRia.Services
                 Log.Debug($"Processing messaging for topic: {message.Destination}");
                 subscriber.Receive(responseMessage);
             }
-            else if (message.Command.Equals("CONNECTED"))
+            else if (message.Command.Equals(StompFrame.CONNECTED))
             {
                 Log.Info($"Received CONNECTED command for session: {message.UserName}");
                 _session = message.UserName;
             }
-            else if (message.Command.Equals("ERROR"))
+            else if (message.Command.Equals(StompFrame.ERROR))
             {
                 Log.Debug($"Received an error - [session: {Session}, message: {message.Message}]");
                 ErrorMessageHandler?.Invoke(new StompErrorMessage(Session, message.Message));
@@ -199,8 +198,7 @@ namespace CalvaRia.Services
         private void SendInstant(StompMessage message)
         {
             CheckState(true);
-            String text = StompMessageSerializer<string>.Serialize(SetMessageDefaults(message));
-            WebSocket.SendInstant(text);
+            WebSocket.SendInstant(StompMessageSerializer<string>.Serialize(SetMessageDefaults(message)));
         }
 
         private void SendMessage(string message, bool checkConnection)
