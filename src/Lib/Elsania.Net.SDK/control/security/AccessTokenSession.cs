@@ -21,7 +21,7 @@ namespace CalvaRia.Security
             _scope = scope;
             _url = url;
             _tokenRefreshTimer = new Timer(RefreshToken, "Timed Refresh",
-                tokenManager.Settings.FirstTokenRequestDelayMs, -1);
+                tokenManager.Settings.FirstTokenRequestDelayMs, Timeout.Infinite);
         }
 
         public string ClientId => _credential.ClientId;
@@ -65,7 +65,7 @@ namespace CalvaRia.Security
                 }
                 finally
                 {
-                    _tokenRefreshTimer.Change(CalculateDueTime(accessToken?.ExpiresIn), -1);
+                    _tokenRefreshTimer.Change(CalculateDueTime(accessToken?.ExpiresIn), Timeout.Infinite);
                 }
             }
         }
