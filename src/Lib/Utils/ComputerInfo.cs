@@ -13,21 +13,21 @@ namespace CalvaRia.Framework
         /// https://msdn.microsoft.com/en-us/library/windows/desktop/ms724832
         /// </summary>
         public static string BuildLab => TryGetRegistryKey(CURRENT_VERSION_PATH, "BuildLab", out object value)
-            ? (string) value.ToString()
+            ? value.ToString()
             : string.Empty;
 
         /// <summary>
         /// https://msdn.microsoft.com/en-us/library/windows/desktop/ms724832
         /// </summary>
         public static string Edition => TryGetRegistryKey(CURRENT_VERSION_PATH, "EditionID", out object value)
-            ? (string) value.ToString()
+            ? value.ToString()
             : string.Empty;
 
         /// <summary>
         /// https://msdn.microsoft.com/en-us/library/windows/desktop/ms724832
         /// </summary>
         public static string ReleaseId => TryGetRegistryKey(CURRENT_VERSION_PATH, "ReleaseId", out object value)
-            ? (string) value.ToString()
+            ? value.ToString()
             : string.Empty;
 
         private static bool TryGetRegistryKey(string path, string key, out object value)
