@@ -76,13 +76,12 @@ namespace CalvaRia.Services
             _tokenSession = tokenSession;
             _asyncMessageProcessing = asyncMessageProcessing;
 
-            var websocket = new WebsocketClient(_uri, ClientWebSocketFactory)
+            _websocket = new WebsocketClient(_uri, ClientWebSocketFactory)
             {
                 ReconnectTimeout = reconnectTimespan ?? DefaultTimeout,
                 ErrorReconnectTimeout = errorReconnectTimespan ?? DefaultErrorTimeout,
             };
 
-            _websocket = websocket;
             _websocket.MessageReceived.Subscribe(message => 
             {
                 Log.Debug($"Message received: {message}");
