@@ -15,9 +15,9 @@ namespace CalvaRia.Services
 
         protected override WebRequest GetWebRequest(Uri uri)
         {
-            var lWebRequest = base.GetWebRequest(uri);
-            lWebRequest.Timeout = (int)_timeout.TotalMilliseconds;
-            return lWebRequest;
+            var webRequest = base.GetWebRequest(uri);
+            webRequest.Timeout = (int)_timeout.TotalMilliseconds;
+            return webRequest;
         }
     }
 }
