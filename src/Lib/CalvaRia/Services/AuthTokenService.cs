@@ -16,7 +16,7 @@ namespace CalvaRia.Services
         public static int TokenExpireEarlyPercent { get; private set; }
 
         readonly object TokenLock = new object();
-        readonly TimeSpan AuthTokenCheckSeconds = TimeSpan.FromMinutes(5);
+        readonly TimeSpan AuthTokenCheckInterval = TimeSpan.FromMinutes(5);
         private Timer ReAuthCheckTimer;
 
         public AuthTokenService(ITokenRequestService tokenRequestService, int tokenExpireEarlyPercent = 50)
@@ -29,7 +29,7 @@ namespace CalvaRia.Services
             TokenRequestService = tokenRequestService;
             TokenExpireEarlyPercent = tokenExpireEarlyPercent;
 
-            ReAuthCheckTimer = new Timer(RefreshToken, "Timed Refresh", AuthTokenCheckSeconds, AuthTokenCheckSeconds);
+            ReAuthCheckTimer = new Timer(RefreshToken, "Timed Refresh", AuthTokenCheckInterval, AuthTokenCheckInterval);
         }
 
         /// <summary>
