@@ -78,7 +78,7 @@ namespace CalvaRia.Services
         {
             if (!int.TryParse(ConfigurationManager.AppSettings[key], out int value)) {
                 return fallback;
-            };
+            }
 
             if (value < 0) {
                 return fallback;
