@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using NLog;
 using System.Net;
-using System.Text;
 using CalvaRia.Common;
 using CalvaRia.Security;
 
@@ -43,7 +42,7 @@ namespace CalvaRia.Services
 
             client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
             client.Headers[HttpRequestHeader.UserAgent] = "elsania.Net SDK";
-            var requestBody = new StringBuilder("grant_type=client_credentials").Append("&client_id=" + WebUtility.UrlEncode(ClientId)).Append("&client_secret=" + WebUtility.UrlEncode(ClientSecret)).Append("&scope=" + WebUtility.UrlEncode(Scope)).ToString();
+            var requestBody = PlatformOAuthService.CreateTokenRequest(new SimpleClientCredentials(ClientId, ClientSecret), Scope);
             log.Info("Perforing web request for platform token at url: " + Url);
             return JsonConvert.DeserializeObject<OAuthToken>(client.UploadString(Url, requestBody));
         }
